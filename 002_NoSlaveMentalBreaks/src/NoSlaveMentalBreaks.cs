@@ -119,19 +119,19 @@ namespace NoSlaveMentalBreaks
             float t = (curLevel - 0.5f) * 2f; // Maps 0.5 -> 0.0, and 1.0 -> 1.0
 
             // Vanilla chance at 100% is 0.25 (25%). Target at 100% is 0.0 (0%)
-            float targetChanceAt100 = 0.25f;
-            float baselineChanceAt100 = 0.0f;
+            float baselineChanceAt100 = 0.25f;
+            float targetChanceAt100 = 0.0f;
             
             // Lerp both values based on progress
-            float currentTargetChance = Mathf.Lerp(1f, targetChanceAt100, t);
+            float currentBaselineChance = Mathf.Lerp(1f, baselineChanceAt100, t);
             // The net multiplier is (1 - 0.75t) / (1 - t). At 75% suppression t = 0.5, giving
             // 0.625 / 0.5 = 1.25, a quarter longer; it grows without bound as t nears 1.
-            float currentBaselineChance = Mathf.Lerp(1f, baselineChanceAt100, t);
+            float currentTargetChance = Mathf.Lerp(1f, targetChanceAt100, t);
 
             // If the chance reaches 0, prevent division by zero and disable the uprising
-            if (currentBaselineChance <= 0.001f)
+            if (currentTargetChance <= 0.001f)
             {
-                // The baseline reaches 0.001 once t hits 0.999, that is at about 99.95%
+                // The target reaches 0.001 once t hits 0.999, that is at about 99.95%
                 // suppression; -1 is the same negative marker that the earlier check treats as no
                 // uprising.
                 __result = -1f;
@@ -139,7 +139,7 @@ namespace NoSlaveMentalBreaks
             }
 
             // Adjust the result proportional to requested chance difference
-            __result = __result * (currentTargetChance / currentBaselineChance);
+            __result = __result * (currentBaselineChance / currentTargetChance);
         }
     }
 
